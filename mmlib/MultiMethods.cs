@@ -40,7 +40,7 @@ public class Activator
                 && Types(m).Length == Types(tagged).Length && (m.IsPublic || m.IsFamily || m.IsFamilyOrAssembly)).ToArray();
             ILGenerator il = builder.DefineMethod(tagged.Name, tagged.Attributes & ~MethodAttributes.NewSlot,
                 tagged.ReturnType, Types(tagged)).GetILGenerator();
-            // Most specific first (it derives from more others); the tagged body last, untested.
+            // Most specific first (derives from more others); the tagged body last, untested.
             foreach (MethodInfo overload in overloads.OrderBy(m => -overloads.Count(o => Types(m)
                 .Zip(Types(o), (mine, theirs) => theirs.IsAssignableFrom(mine)).All(fits => fits))).Append(tagged))
             {

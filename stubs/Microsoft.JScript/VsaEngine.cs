@@ -1,4 +1,4 @@
-// Stand-in for the JScript .NET runtime's engine: only what src/t4.cs calls.
+// Stand-in for the JScript .NET runtime's engine: what src/t4.cs calls.
 using System.Collections;
 using System.Reflection;
 

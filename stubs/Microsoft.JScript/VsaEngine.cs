@@ -18,7 +18,7 @@ public class VsaEngine
         {
             Assembly.Load(name);
         }
-        return new GlobalScope(null, new VsaEngine());
+        return new GlobalScope(null, CreateEngine());
     }
 
     public void PushScriptObject(ScriptObject scope) => scopes.Push(scope);

@@ -16,13 +16,13 @@ public class MultiMethodScope : GlobalScope
     public static Shape RectangleShape;
 
     public MultiMethodScope(GlobalScope parentScope)
-    : base(parentScope, ((ScriptObject)parentScope).engine)
+    : base(parentScope, parentScope.engine)
     {
     }
 
     public object Run()
     {
-        (this.engine).PushScriptObject((ScriptObject)this);
+        this.engine.PushScriptObject(this);
         Import.JScriptImport("System", this.engine);
         Import.JScriptImport("MultiMethods", this.engine);
         // Instances come from MultiMethods.Activator rather than new, so that intersect calls can
@@ -36,7 +36,7 @@ public class MultiMethodScope : GlobalScope
         // Runs after all four intersect calls so that the saved module holds every dispatch path
         // they generated.
         MultiMethods.Activator.SaveModule();
-        (this.engine).PopScriptObject();
+        this.engine.PopScriptObject();
         return null;
     }
 }

@@ -109,6 +109,5 @@ public class Program
                 "System, Version=1.0.3300.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"});
         MultiMethodScope scope = new MultiMethodScope(globalScope);
         scope.Run();
-        return;
     }
 }

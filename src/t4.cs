@@ -107,7 +107,6 @@ public class Program
                 "mmlib, Version=1.0.1.0, Culture=neutral, PublicKeyToken=null",
                 "mscorlib, Version=1.0.3300.0, Culture=neutral, PublicKeyToken=b77a5c561934e089",
                 "System, Version=1.0.3300.0, Culture=neutral, PublicKeyToken=b77a5c561934e089"});
-        MultiMethodScope scope = new MultiMethodScope(globalScope);
-        scope.Run();
+        new MultiMethodScope(globalScope).Run();
     }
 }

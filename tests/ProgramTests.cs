@@ -4,11 +4,11 @@ using Microsoft.JScript;
 using Microsoft.JScript.Vsa;
 using Xunit;
 
-public class JobTests
+public class ProgramTests
 {
     StringWriter output = new();
 
-    public JobTests() => Console.SetOut(output);
+    public ProgramTests() => Console.SetOut(output);
 
     [Fact]
     public void ProgramRoutesEachPairAndSavesTheModule()
